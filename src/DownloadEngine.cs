@@ -316,11 +316,11 @@ internal sealed class DownloadEngine : IDisposable
         // The Content-Range total wins; for example, "bytes 0-0/5000" gives 5000. On a 200 the
         // code falls back to Content-Length, and the result is null if neither header is present.
         var length = response.Content.Headers.ContentRange?.Length ?? response.Content.Headers.ContentLength;
-        // Prefers Content-Disposition's filename* and then filename. Otherwise it uses the last
-        // segment of the final URL after redirects.
+        // Prefers Content-Disposition's filename* and then filename. Otherwise it uses the
+        // percent-decoded last segment of the final URL after redirects, as GuessFileName does.
         var fileName = response.Content.Headers.ContentDisposition?.FileNameStar
             ?? response.Content.Headers.ContentDisposition?.FileName
-            ?? Path.GetFileName(response.RequestMessage?.RequestUri?.AbsolutePath);
+            ?? Uri.UnescapeDataString(Path.GetFileName(response.RequestMessage?.RequestUri?.AbsolutePath) ?? "");
         return new ProbeResult(length, supports, response.Headers.ETag?.ToString(), response.Content.Headers.LastModified, fileName);
     }
 
