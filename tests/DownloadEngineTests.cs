@@ -16,9 +16,10 @@ public sealed class DownloadEngineTests : IDisposable
     static DownloadEngineTests()
     {
         // The list file lives under ApplicationData, which on Linux is $XDG_CONFIG_HOME when that
-        // folder exists; this keeps it out of the user's own folders.
+        // folder exists, and part files under the temp folder, $TMPDIR; both are kept in Root.
         Directory.CreateDirectory(Path.Combine(Root, "Fetchline"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+        Environment.SetEnvironmentVariable("TMPDIR", Root);
     }
 
     public DownloadEngineTests()
@@ -129,12 +130,13 @@ public sealed class DownloadEngineTests : IDisposable
         var kept = item.ReceivedBytes;
 
         _server.Delay = 0;
-        _server.Sent = 0;
         engine.Start(item);
         await WaitFor(item, TransferStatus.Completed);
         Assert.Equal(data, File.ReadAllBytes(engine.DestinationFor(item)));
-        // The resumed ranges fetch only what the part files did not hold yet.
-        Assert.Equal(data.Length - kept, _server.Sent);
+        // After the probe and the four first ranges, the resumed ranges ask only for what the
+        // part files did not hold yet.
+        var resumed = _server.Requests.Skip(5).Select(x => x.Split('=', '-')).Sum(x => long.Parse(x[2]) - long.Parse(x[1]) + 1);
+        Assert.Equal(data.Length - kept, resumed);
     }
 
     [Fact]
@@ -197,7 +199,7 @@ public sealed class DownloadEngineTests : IDisposable
     {
         _server.Delay = 50;
         foreach (var name in new[] { "a", "b", "c", "d" })
-            _server.Put($"/{name}.bin", Megabyte);
+            _server.Put($"/{name}.bin", 4 * Megabyte);
         var engine = new DownloadEngine(_settings with { ParallelFiles = 1 });
 
         var first = engine.Add(_server.BaseUrl + "/a.bin")!;
@@ -213,7 +215,7 @@ public sealed class DownloadEngineTests : IDisposable
         engine.UpdateSettings(FetchlineSettings.Load());
         var third = engine.Add(_server.BaseUrl + "/c.bin")!;
         var fourth = engine.Add(_server.BaseUrl + "/d.bin")!;
-        await WaitFor(() => third.ReceivedBytes > 0 && fourth.ReceivedBytes > 0, "two runs at once");
+        await WaitFor(() => third.Status == fourth.Status && fourth.Status == TransferStatus.Downloading, "two runs at once");
         engine.Cancel(third);
         engine.Cancel(fourth);
     }

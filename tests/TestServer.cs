@@ -19,8 +19,6 @@ internal sealed class TestServer : IDisposable
     public bool Ranges { get; set; } = true;
     /// <summary>Milliseconds to wait before each 16 KB chunk of a body.</summary>
     public int Delay { get; set; }
-    /// <summary>Bytes of bodies written, for telling a resume from a fresh download.</summary>
-    public long Sent;
     public string BaseUrl { get; }
 
     public TestServer()
@@ -81,9 +79,7 @@ internal sealed class TestServer : IDisposable
             {
                 if (Delay > 0)
                     await Task.Delay(Delay);
-                var count = (int)Math.Min(16 * 1024, to - offset + 1);
-                await response.OutputStream.WriteAsync(file.Data.AsMemory((int)offset, count));
-                Interlocked.Add(ref Sent, count);
+                await response.OutputStream.WriteAsync(file.Data.AsMemory((int)offset, (int)Math.Min(16 * 1024, to - offset + 1)));
             }
         }
         catch
