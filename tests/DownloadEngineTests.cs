@@ -44,6 +44,17 @@ public sealed class DownloadEngineTests : IDisposable
     private static Task WaitForBytes(DownloadItem item) =>
         WaitFor(() => item.Status == TransferStatus.Downloading && item.ReceivedBytes > 0, "the first bytes");
 
+    /// <summary>A 1 MB download from the slowed server, once its first bytes are in.</summary>
+    private async Task<(DownloadEngine Engine, DownloadItem Item, byte[] Data)> Running(string path)
+    {
+        _server.Delay = 50;
+        var data = _server.Put(path, Megabyte);
+        var engine = new DownloadEngine(_settings);
+        var item = engine.Add(_server.BaseUrl + path)!;
+        await WaitForBytes(item);
+        return (engine, item, data);
+    }
+
     private static string[] PartFiles(DownloadItem item) => item.Parts.Select(x => x.TemporaryPath).Where(File.Exists).ToArray();
 
     [Fact]
@@ -118,12 +129,7 @@ public sealed class DownloadEngineTests : IDisposable
     [Fact]
     public async Task PauseKeepsThePartsAndStartResumesFromThem()
     {
-        _server.Delay = 50;
-        var data = _server.Put("/pause.bin", Megabyte);
-        var engine = new DownloadEngine(_settings);
-
-        var item = engine.Add(_server.BaseUrl + "/pause.bin")!;
-        await WaitForBytes(item);
+        var (engine, item, data) = await Running("/pause.bin");
         engine.Pause(item);
         await WaitFor(item, TransferStatus.Paused);
         Assert.NotEmpty(PartFiles(item));
@@ -142,12 +148,7 @@ public sealed class DownloadEngineTests : IDisposable
     [Fact]
     public async Task CancelOfARunningDownloadDeletesItsParts()
     {
-        _server.Delay = 50;
-        _server.Put("/cancel.bin", Megabyte);
-        var engine = new DownloadEngine(_settings);
-
-        var item = engine.Add(_server.BaseUrl + "/cancel.bin")!;
-        await WaitForBytes(item);
+        var (engine, item, _) = await Running("/cancel.bin");
         var parts = PartFiles(item);
         engine.Cancel(item);
         await WaitFor(item, TransferStatus.Cancelled);
@@ -174,11 +175,7 @@ public sealed class DownloadEngineTests : IDisposable
     [Fact]
     public async Task TheListSurvivesARestartAndResumes()
     {
-        _server.Delay = 50;
-        var data = _server.Put("/restart.bin", Megabyte);
-        var engine = new DownloadEngine(_settings);
-        var running = engine.Add(_server.BaseUrl + "/restart.bin")!;
-        await WaitForBytes(running);
+        var (engine, running, data) = await Running("/restart.bin");
 
         engine.Dispose();
         await WaitFor(running, TransferStatus.Paused);
@@ -243,11 +240,7 @@ public sealed class DownloadEngineTests : IDisposable
     [Fact]
     public async Task AFileChangedOnTheServerFailsTheResumeAndKeepsTheParts()
     {
-        _server.Delay = 50;
-        _server.Put("/changed.bin", Megabyte);
-        var engine = new DownloadEngine(_settings);
-        var item = engine.Add(_server.BaseUrl + "/changed.bin")!;
-        await WaitForBytes(item);
+        var (engine, item, _) = await Running("/changed.bin");
         engine.Pause(item);
         await WaitFor(item, TransferStatus.Paused);
 
