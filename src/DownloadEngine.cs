@@ -158,8 +158,10 @@ internal sealed class DownloadEngine : IDisposable
     public void Start(DownloadItem item)
     {
         // Only idle items can start, so calling Start on a running or finished item does nothing
-        // and one item never gets two RunAsync loops.
-        if (item.Status is not (TransferStatus.Queued or TransferStatus.Paused or TransferStatus.Failed)) return;
+        // and one item never gets two RunAsync loops. A Queued item that already has a cancellation
+        // source is waiting in RunAsync for a free slot, so it counts as running.
+        if (item.Status is not (TransferStatus.Queued or TransferStatus.Paused or TransferStatus.Failed)
+            || item is { Status: TransferStatus.Queued, Cancellation: not null }) return;
         item.PauseRequested = false;
         item.Status = TransferStatus.Queued;
         item.CancelRequested = false;
@@ -202,11 +204,14 @@ internal sealed class DownloadEngine : IDisposable
     public void Remove(DownloadItem item)
     {
         // Running items cannot be removed. Completed items keep their output file, while any other
-        // item has its part files deleted.
+        // item has its part files deleted. A Queued item's run is still waiting for a slot, so it
+        // is cancelled and never downloads after the item has left the list.
         if (item.Status is TransferStatus.Checking or TransferStatus.Downloading)
             return;
 
         _items.TryRemove(item.Id, out _);
+        if (item.Status == TransferStatus.Queued)
+            Cancel(item);
         if (item.Status != TransferStatus.Completed)
             RemoveTemporaryFiles(item);
     }

@@ -204,8 +204,10 @@ public sealed class DownloadEngineTests : IDisposable
         await WaitForBytes(first);
         await Task.Delay(300);
         Assert.Equal(TransferStatus.Queued, second.Status);
+        // A second Start of the waiting item and its removal leave no run behind to fetch b.bin.
+        engine.Start(second);
+        engine.Remove(second);
         engine.Cancel(first);
-        engine.Cancel(second);
 
         // The new limit goes through settings.json, as the console hands it on.
         (_settings with { ParallelFiles = 2 }).Save();
@@ -213,6 +215,7 @@ public sealed class DownloadEngineTests : IDisposable
         var third = engine.Add(_server.BaseUrl + "/c.bin")!;
         var fourth = engine.Add(_server.BaseUrl + "/d.bin")!;
         await WaitFor(() => third.Status == fourth.Status && fourth.Status == TransferStatus.Downloading, "two runs at once");
+        Assert.DoesNotContain(_server.Requests, x => x.StartsWith("/b.bin"));
         engine.Cancel(third);
         engine.Cancel(fourth);
     }
